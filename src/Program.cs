@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 using RenteTra.PrintAgent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -76,6 +78,7 @@ static class Program
 
         var lifetime = app.Services.GetRequiredService<IHostApplicationLifetime>();
 
+#if WINDOWS
         ApplicationConfiguration.Initialize();
         using var ctx = new TrayContext(store, lifetime);
 
@@ -83,6 +86,9 @@ static class Program
             ctx.AbrirPainel();
 
         Application.Run(ctx);
+#else
+        app.WaitForShutdown();
+#endif
 
         app.StopAsync().Wait();
         app.DisposeAsync().AsTask().Wait();
@@ -92,6 +98,7 @@ static class Program
     }
 }
 
+#if WINDOWS
 static class ApplicationConfiguration
 {
     public static void Initialize()
@@ -101,3 +108,4 @@ static class ApplicationConfiguration
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
+#endif

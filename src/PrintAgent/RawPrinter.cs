@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO.Ports;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using SkiaSharp;
@@ -126,4 +127,22 @@ internal static class WinSpool
         public string pDatatype = "RAW";
     }
 
+}
+
+/// <summary>Raw direto a uma porta serial (COMn) na velocidade informada.</summary>
+internal static class WinSerial
+{
+    public static void Escrever(string porta, int baud, byte[] dados)
+    {
+        try
+        {
+            using var serial = new SerialPort(porta, baud) { WriteTimeout = 15000 };
+            serial.Open();
+            serial.Write(dados, 0, dados.Length);
+        }
+        catch (Exception ex)
+        {
+            throw new AcbrException($"Falha ao enviar à porta serial '{porta}': {ex.Message}");
+        }
+    }
 }
