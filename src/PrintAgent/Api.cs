@@ -47,7 +47,7 @@ public static class Api
             if (cfg.ExigirToken && !ehPainel && !ehPareamento && !origemConfiavel)
             {
                 var token = ctx.Request.Headers["X-Print-Token"].ToString();
-                if (token != cfg.Token && token != cfg.StationToken)
+                if (string.IsNullOrEmpty(token) || token != cfg.Token && token != cfg.StationToken)
                 {
                     ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     await ctx.Response.WriteAsJsonAsync(new { message = "Token inválido ou ausente." });
