@@ -74,6 +74,7 @@ public sealed class Agente : IDisposable
     public readonly HttpClient Http;
     private readonly Process _processo;
     private readonly string? _configAnterior;
+    private readonly bool _criouDirAntiga = !Directory.Exists(DirAntiga);
 
     public Agente()
     {
@@ -114,7 +115,8 @@ public sealed class Agente : IDisposable
     public void Dispose()
     {
         if (!_processo.HasExited) { _processo.Kill(); _processo.WaitForExit(); }
-        Directory.Delete(DirAntiga, true);
+        File.Delete(Path.Combine(DirAntiga, "config.json"));
+        if (_criouDirAntiga) Directory.Delete(DirAntiga, true);
         if (_configAnterior != null) File.WriteAllText(AgentConfigStore.FilePath, _configAnterior);
         else File.Delete(AgentConfigStore.FilePath);
         Caixa.Dispose();
