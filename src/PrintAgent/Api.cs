@@ -14,7 +14,11 @@ public static class Api
         app.Use(async (ctx, next) =>
         {
             var origin = ctx.Request.Headers.Origin.ToString();
-            ctx.Response.Headers["Access-Control-Allow-Origin"] = string.IsNullOrEmpty(origin) ? "*" : origin;
+            // Só libera CORS/PNA ao próprio painel, ao ERP pareado ou, com token exigido, a quem a guarda abaixo cobra o token.
+            var origemPermitida = cfg.ExigirToken || string.IsNullOrEmpty(origin)
+                || origin == $"http://localhost:{cfg.Porta}" || origin == $"http://127.0.0.1:{cfg.Porta}" || origin == $"http://[::1]:{cfg.Porta}"
+                || Uri.TryCreate(cfg.ServidorUrl, UriKind.Absolute, out var erp) && origin == erp.GetLeftPart(UriPartial.Authority);
+            if (origemPermitida) ctx.Response.Headers["Access-Control-Allow-Origin"] = string.IsNullOrEmpty(origin) ? "*" : origin;
             ctx.Response.Headers["Vary"] = "Origin";
 
             if (HttpMethods.IsOptions(ctx.Request.Method))
@@ -22,12 +26,12 @@ public static class Api
                 var acrh = ctx.Request.Headers["Access-Control-Request-Headers"].ToString();
                 ctx.Response.Headers["Access-Control-Allow-Methods"] = "GET,POST,PUT,DELETE,OPTIONS";
                 ctx.Response.Headers["Access-Control-Allow-Headers"] = string.IsNullOrEmpty(acrh) ? "*" : acrh;
-                ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
+                if (origemPermitida) ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
                 ctx.Response.StatusCode = StatusCodes.Status204NoContent;
                 return;
             }
 
-            ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
+            if (origemPermitida) ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
 
             var origemRemota = ctx.Connection.RemoteIpAddress;
             var ehLocal = origemRemota != null && System.Net.IPAddress.IsLoopback(origemRemota);
@@ -40,11 +44,10 @@ public static class Api
 
             var path = ctx.Request.Path.Value ?? "/";
             var ehPainel = HttpMethods.IsGet(ctx.Request.Method) && (path == "/" || path.Contains('.') && !path.StartsWith("/pair"));
-            var ehPareamento = path == "/pair";
             var originParaPorta = ctx.Request.Headers.Origin.ToString();
             var ehMesmaMaquina = string.IsNullOrEmpty(originParaPorta) || originParaPorta.StartsWith($"http://localhost:{cfg.Porta}") || originParaPorta.StartsWith($"http://127.0.0.1:{cfg.Porta}") || originParaPorta.StartsWith($"http://[::1]:{cfg.Porta}");
             var origemConfiavel = ehLocal && ehMesmaMaquina;
-            if (cfg.ExigirToken && !ehPainel && !ehPareamento && !origemConfiavel)
+            if (cfg.ExigirToken && !ehPainel && !origemConfiavel)
             {
                 var token = ctx.Request.Headers["X-Print-Token"].ToString();
                 if (string.IsNullOrEmpty(token) || token != cfg.Token && token != cfg.StationToken)

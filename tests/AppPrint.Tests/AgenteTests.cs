@@ -257,6 +257,15 @@ public class AgenteTests(Agente agente)
         r = await _http.SendAsync(comToken);
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         Assert.Equal("http://erp.exemplo", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        // sem token exigido, uma origem estranha não recebe CORS nem acesso à rede privada
+        await Post("/config", new { exigirToken = false });
+        preflight = new HttpRequestMessage(HttpMethod.Options, "/config");
+        preflight.Headers.Add("Origin", "http://erp.exemplo");
+        r = await _http.SendAsync(preflight);
+        await Post("/config", new { exigirToken = true });
+        Assert.False(r.Headers.Contains("Access-Control-Allow-Origin"));
+        Assert.False(r.Headers.Contains("Access-Control-Allow-Private-Network"));
     }
 
     [Fact]

@@ -65,6 +65,10 @@ public class PareamentoTests(Agente agente, Erp erp) : IClassFixture<Erp>
     {
         Assert.Equal(HttpStatusCode.BadRequest, (await _http.PostAsJsonAsync("/pair", new { servidorUrl = erp.Url })).StatusCode);
 
+        var deOutraOrigem = new HttpRequestMessage(HttpMethod.Post, "/pair") { Content = JsonContent.Create(new { servidorUrl = erp.Url, codigo = "111111" }) };
+        deOutraOrigem.Headers.Add("Origin", "http://erp.exemplo");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _http.SendAsync(deOutraOrigem)).StatusCode);
+
         var r = await _http.PostAsJsonAsync("/pair", new { servidorUrl = erp.Url, codigo = "999999" });
         Assert.Equal(HttpStatusCode.BadGateway, r.StatusCode);
         Assert.Contains("ERP respondeu 404", (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
