@@ -104,7 +104,12 @@ public class AgentConfigStore
                 if (cfg is not null) return new AgentConfigStore(cfg);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // arquivo ilegível: guarda uma cópia antes de gravar os padrões por cima dele
+            File.Copy(FilePath, FilePath + ".invalido", overwrite: true);
+            LogBuffer.Warn("CONFIG", $"config.json ilegível ({ex.Message}); cópia guardada em config.json.invalido, padrões carregados.");
+        }
 
         var store = new AgentConfigStore(new AgentConfig());
         store.Save();

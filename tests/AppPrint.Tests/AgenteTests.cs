@@ -236,6 +236,20 @@ public class AgenteTests(Agente agente)
         Assert.True((await Post("/config", new { porta = agente.Porta + 1 })).corpo.GetProperty("restart").GetBoolean());
 
         await Post("/config", new { token = "segredo", porta = agente.Porta, timeoutImpressaoSeg = antes.GetProperty("timeoutImpressaoSeg").GetInt32(), tentativas = 2 });
+
+        // config.json com um campo ilegível: os padrões entram, mas o arquivo é guardado antes
+        salvo = File.ReadAllText(AgentConfigStore.FilePath);
+        try
+        {
+            File.WriteAllText(AgentConfigStore.FilePath, "{\"Porta\": \"9876\"}");
+            Assert.Empty(AgentConfigStore.Load().Config.Impressoras);
+            Assert.Equal("{\"Porta\": \"9876\"}", File.ReadAllText(AgentConfigStore.FilePath + ".invalido"));
+        }
+        finally
+        {
+            File.WriteAllText(AgentConfigStore.FilePath, salvo);
+            File.Delete(AgentConfigStore.FilePath + ".invalido");
+        }
     }
 
     [Fact]
