@@ -91,17 +91,16 @@ public class AcbrPrintService
         var copias = Math.Max(1, req.Copias);
         if (tipo == "tags")
         {
-            var ret = AcbrNative.POS_Imprimir(session.Handle, req.Content, false, true, true, copias);
-            session.CheckRet(ret);
+            session.CheckRet(AcbrNative.POS_Imprimir(session.Handle, req.Content, false, true, true, copias));
         }
         else
         {
             var conteudo = req.Content;
             if (string.Equals(req.Format, "base64", StringComparison.OrdinalIgnoreCase))
             {
-                var cp = string.Equals(req.Encoding, "utf8", StringComparison.OrdinalIgnoreCase) ? 65001 : 28591;
+                var encoding = string.Equals(req.Encoding, "utf8", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8 : Encoding.Latin1;
                 var bytes = Convert.FromBase64String(req.Content);
-                conteudo = Encoding.GetEncoding(cp).GetString(bytes);
+                conteudo = encoding.GetString(bytes);
             }
             // Byte nulo (0x00) dentro do .NET trunca a string na borda P/Invoke (vira '\0' terminador) e
             // o resto do conteúdo some — substitui por '0' (tipicamente parte de valores "0,00").
@@ -110,8 +109,7 @@ public class AcbrPrintService
                 conteudo = conteudo.Replace('\0', '0');
                 LogBuffer.Info("PRINT", $"Job {job.Id}: byte(s) nulo(s) substituídos por '0' no conteúdo ESC/POS.");
             }
-            var ret2 = AcbrNative.POS_Imprimir(session.Handle, conteudo, false, false, true, copias);
-            session.CheckRet(ret2);
+            session.CheckRet(AcbrNative.POS_Imprimir(session.Handle, conteudo, false, false, true, copias));
         }
 
         if (req.Drawer || perfil.AbrirGaveta)
