@@ -131,18 +131,18 @@ public class AcbrPrintService
             if (tipo == "pdf")
             {
                 var pdf      = Convert.FromBase64String(req.Content);
-                var paginas  = PDFtoImage.Conversion.GetPageCount(pdf);
+                var paginas  = Conversion.GetPageCount(pdf);
                 LogBuffer.Info("PRINT", $"Job {job.Id}: PDF {pdf.Length} bytes, {paginas} página(s) → raster {larguraPx}px.");
-                var opts = new PDFtoImage.RenderOptions(
-                    203, larguraPx, null,
-                    false, false, true,
-                    PDFtoImage.PdfRotation.Rotate0,
-                    PDFtoImage.PdfAntiAliasing.All,
-                    SkiaSharp.SKColors.White,
-                    null, false, false,
-                    true);
+                var opts = new RenderOptions(
+                    Dpi: 203, Width: larguraPx, Height: null,
+                    WithAnnotations: false, WithFormFill: false, WithAspectRatio: true,
+                    Rotation: PdfRotation.Rotate0,
+                    AntiAliasing: PdfAntiAliasing.All,
+                    BackgroundColor: SKColors.White,
+                    Bounds: null, UseTiling: false, DpiRelativeToBounds: false,
+                    Grayscale: true);
                 for (var i = 0; i < paginas; i++)
-                    bitmaps.Add(PDFtoImage.Conversion.ToImage(pdf, page: i, password: null, options: opts));
+                    bitmaps.Add(Conversion.ToImage(pdf, page: i, password: null, options: opts));
             }
             else
             {
@@ -204,7 +204,7 @@ public class AcbrPrintService
     private static string[] DecodificarStatus(int s)
     {
         var nomes = new[] { "Normal", "PapelPouco", "PapelVazio", "Offline", "GavetaAberta", "Imprimindo", "ErroLeitura", "TampaAberta", "Erro" };
-        var lista = new System.Collections.Generic.List<string>();
+        var lista = new List<string>();
         for (var i = 0; i < nomes.Length; i++)
             if ((s & (1 << i)) != 0) lista.Add(nomes[i]);
         return lista.Count == 0 ? new[] { "Desconhecido" } : lista.ToArray();
