@@ -1,6 +1,6 @@
 namespace RenteTra.PrintAgent;
 
-/// <summary>Buffer de log circular (últimas N entradas) alimentado para o painel via /api/logs.</summary>
+/// <summary>Buffer de log circular (últimas N entradas) alimentado para o painel via /logs.</summary>
 public static class LogBuffer
 {
     private const int Max = 500;
@@ -24,10 +24,10 @@ public static class LogBuffer
         catch { }
     }
 
-    public static void Info(string tag, string texto)  => Add("info", $"[" + tag + "] " + texto);
-    public static void Ok(string tag, string texto)    => Add("good", $"[" + tag + "] " + texto);
-    public static void Warn(string tag, string texto)  => Add("warn", $"[" + tag + "] " + texto);
-    public static void Error(string tag, string texto) => Add("bad",  $"[" + tag + "] " + texto);
+    public static void Info(string tag, string texto)  => Add("info", $"[{tag}] {texto}");
+    public static void Ok(string tag, string texto)    => Add("good", $"[{tag}] {texto}");
+    public static void Warn(string tag, string texto)  => Add("warn", $"[{tag}] {texto}");
+    public static void Error(string tag, string texto) => Add("bad",  $"[{tag}] {texto}");
 
     public static List<Entry> Latest(int n = 100)
     {
