@@ -44,8 +44,7 @@ public static class Api
 
             var path = ctx.Request.Path.Value ?? "/";
             var ehPainel = HttpMethods.IsGet(ctx.Request.Method) && (path == "/" || path.Contains('.') && !path.StartsWith("/pair"));
-            var originParaPorta = ctx.Request.Headers.Origin.ToString();
-            var ehMesmaMaquina = string.IsNullOrEmpty(originParaPorta) || originParaPorta.StartsWith($"http://localhost:{cfg.Porta}") || originParaPorta.StartsWith($"http://127.0.0.1:{cfg.Porta}") || originParaPorta.StartsWith($"http://[::1]:{cfg.Porta}");
+            var ehMesmaMaquina = string.IsNullOrEmpty(origin) || origin.StartsWith($"http://localhost:{cfg.Porta}") || origin.StartsWith($"http://127.0.0.1:{cfg.Porta}") || origin.StartsWith($"http://[::1]:{cfg.Porta}");
             var origemConfiavel = ehLocal && ehMesmaMaquina;
             if (cfg.ExigirToken && !ehPainel && !origemConfiavel)
             {
