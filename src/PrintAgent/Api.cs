@@ -249,21 +249,21 @@ public static class Api
             var body = await ctx.Request.ReadFromJsonAsync<Dictionary<string, System.Text.Json.JsonElement>>(Json);
             if (body == null) return Results.BadRequest();
             bool portaMudou = false, bindMudou = false;
-            void set(string k, Action<string> set2) { if (body.TryGetValue(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String) set2(v.GetString()!); }
-            void bool_(string k, Action<bool> set2) { if (body.TryGetValue(k, out var v) && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False) set2(v.GetBoolean()); }
-            void num_(string k, Action<int> set2) { if (body.TryGetValue(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number) set2(v.GetInt32()); }
+            void texto(string k, Action<string> aplicar) { if (body.TryGetValue(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String) aplicar(v.GetString()!); }
+            void booleano(string k, Action<bool> aplicar) { if (body.TryGetValue(k, out var v) && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False) aplicar(v.GetBoolean()); }
+            void numero(string k, Action<int> aplicar) { if (body.TryGetValue(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number) aplicar(v.GetInt32()); }
 
-            set("estacao", v => cfg.Estacao = v);
-            num_("porta", v => { portaMudou = v != cfg.Porta; cfg.Porta = v; });
-            bool_("somenteLocalhost", v => { bindMudou = v != cfg.SomenteLocalhost; cfg.SomenteLocalhost = v; });
-            bool_("exigirToken", v => cfg.ExigirToken = v);
-            set("token", v => { if (!string.IsNullOrWhiteSpace(v)) cfg.Token = v; });
-            bool_("iniciarComWindows", v => { cfg.IniciarComWindows = v; AplicarAutostart(v); });
-            bool_("iniciarMinimizado", v => cfg.IniciarMinimizado = v);
-            bool_("wizardConcluido", v => cfg.WizardConcluido = v);
-            bool_("registrarRequisicoes", v => cfg.RegistrarRequisicoes = v);
-            num_("timeoutImpressaoSeg", v => cfg.TimeoutImpressaoSeg = Math.Clamp(v, 5, 120));
-            num_("tentativas", v => cfg.Tentativas = Math.Clamp(v, 1, 5));
+            texto("estacao", v => cfg.Estacao = v);
+            numero("porta", v => { portaMudou = v != cfg.Porta; cfg.Porta = v; });
+            booleano("somenteLocalhost", v => { bindMudou = v != cfg.SomenteLocalhost; cfg.SomenteLocalhost = v; });
+            booleano("exigirToken", v => cfg.ExigirToken = v);
+            texto("token", v => { if (!string.IsNullOrWhiteSpace(v)) cfg.Token = v; });
+            booleano("iniciarComWindows", v => { cfg.IniciarComWindows = v; AplicarAutostart(v); });
+            booleano("iniciarMinimizado", v => cfg.IniciarMinimizado = v);
+            booleano("wizardConcluido", v => cfg.WizardConcluido = v);
+            booleano("registrarRequisicoes", v => cfg.RegistrarRequisicoes = v);
+            numero("timeoutImpressaoSeg", v => cfg.TimeoutImpressaoSeg = Math.Clamp(v, 5, 120));
+            numero("tentativas", v => cfg.Tentativas = Math.Clamp(v, 1, 5));
             if (body.TryGetValue("branding", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.Object)
             {
                 var bi = System.Text.Json.JsonSerializer.Deserialize<BrandingInfo>(b, Json);
