@@ -202,7 +202,7 @@ public static class Api
                 Doc = "Página de teste",
                 Printer = pp.Nome,
                 Type = "tags",
-            Content = TextoTeste(cfg, pp.Colunas),
+                Content = TextoTeste(cfg, pp.Colunas),
                 Cut = pp.CortarPapel,
             });
             var done = await Task.WhenAny(job.Done.Task, Task.Delay(TimeSpan.FromSeconds(cfg.TimeoutImpressaoSeg))) == job.Done.Task;
