@@ -289,7 +289,7 @@ public static class Api
                     new { code = codigo, estacao = cfg.Estacao });
                 var json = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode)
-                    return Results.Json(new { message = $"ERP respondeu {(int)resp.StatusCode}: {json}" }, statusCode: 502);
+                    return Results.Json(new { message = $"ERP respondeu {(int)resp.StatusCode}: {json}" }, statusCode: StatusCodes.Status502BadGateway);
                 var data = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(json);
                 cfg.StationToken = data.GetProperty("station_token").GetString() ?? "";
                 cfg.ServidorUrl = servidor.TrimEnd('/');
@@ -306,7 +306,7 @@ public static class Api
             }
             catch (Exception ex)
             {
-                return Results.Json(new { message = "Falha ao contatar o ERP: " + ex.Message }, statusCode: 502);
+                return Results.Json(new { message = "Falha ao contatar o ERP: " + ex.Message }, statusCode: StatusCodes.Status502BadGateway);
             }
         });
 
