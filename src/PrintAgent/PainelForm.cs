@@ -14,7 +14,7 @@ public class PainelForm : Form
     {
         try
         {
-            var v = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(null);
+            var v = CoreWebView2Environment.GetAvailableBrowserVersionString(null);
             return !string.IsNullOrEmpty(v);
         }
         catch { return false; }
